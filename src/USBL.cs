@@ -14,7 +14,7 @@ namespace NorleVik {
         private static byte[] usblMsgBuffer;
         private Form1 form1;
         public bool headInstalledBackwards;
-        private const double deg2rad = Math.PI / 90;
+        private const double deg2rad = Math.PI / 180;
         private StringBuilder sbTemp = new StringBuilder(128);
         private double depth = 0;
         private double angle = 45;
