@@ -16,7 +16,7 @@ namespace NorleVik {
             new Thread(() => {
                 while (port.IsOpen)
                     try {
-                        processNMEA(port.ReadLine().Split(','));
+                        processNMEA(port.ReadLine().Trim().Split(','));
                     }
                     catch (Exception) { }
             }) { IsBackground = true }.Start();
