@@ -4,13 +4,13 @@ using System.IO.Ports;
 using System.Threading;
 
 namespace NorleVik {
-    // The ship's GPS receiver on COM2: NMEA 0183 GGA gives the fix, HDT the true heading.
+    // The ship's GPS on COM2: NMEA GGA gives the fix, HDT the true heading.
     static class GPS {
         public static Geodetics.Position shipPosition;
         internal static SerialPort gpsSerialPort = new SerialPort();
 
         public static void openSerialPort() {
-            // Mono never raises DataReceived, so a thread reads the port until it is closed.
+            // Mono never raises DataReceived: a thread reads the port.
             SerialPort port = gpsSerialPort = new SerialPort("COM2", 4800) { ReadTimeout = 500 };
             port.Open();
             new Thread(() => {

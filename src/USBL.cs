@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Text;
 
@@ -72,13 +73,13 @@ namespace NorleVik {
             angle += 5;
             sbTemp.Clear();
             sbTemp.Append("POS V6,4 R");
-            sbTemp.Append(range.ToString("F1"));
+            sbTemp.Append(range.ToString("F1", CultureInfo.InvariantCulture));
             sbTemp.Append(",X");
-            sbTemp.Append(x.ToString("f2"));
+            sbTemp.Append(x.ToString("f2", CultureInfo.InvariantCulture));
             sbTemp.Append(",Y");
-            sbTemp.Append(y.ToString("f2"));
+            sbTemp.Append(y.ToString("f2", CultureInfo.InvariantCulture));
             sbTemp.Append(",Z");
-            sbTemp.Append(depth.ToString("f2"));
+            sbTemp.Append(depth.ToString("f2", CultureInfo.InvariantCulture));
             sbTemp.Append("\r\n");
             processIUSBL(sbTemp.ToString());
             // This blocks the caller for half a second before the reply flag is set again.
@@ -93,7 +94,10 @@ namespace NorleVik {
             int bytesRead = usblSerialPort.Read(usblMsgBuffer, 0, usblMsgBuffer.Length);
             iusblInString += Encoding.ASCII.GetString(usblMsgBuffer, 0, bytesRead);
             if (iusblInString.Contains("\n")) {
-                processIUSBL(iusblInString);
+                try {
+                    processIUSBL(iusblInString);
+                }
+                catch (Exception) { }
                 iusblInString = string.Empty;
                 form1.setUSBLReply(true);
             }
@@ -113,17 +117,17 @@ namespace NorleVik {
             // 6 and Z at 8, with empty fields between them. No earlier field may contain R, X, Y
             // or Z. A reply with only a range gives six fields or fewer and takes the NaN branch.
             string[] fields = inString.Split(new char[] { ',', 'R', 'X', 'Y', 'Z' });
-            usblPos.range = double.Parse(fields[2]);
+            usblPos.range = double.Parse(fields[2], CultureInfo.InvariantCulture);
             if (fields.Length > 5) {
-                usblPos.X = double.Parse(fields[4]);
-                usblPos.Y = double.Parse(fields[6]);
+                usblPos.X = double.Parse(fields[4], CultureInfo.InvariantCulture);
+                usblPos.Y = double.Parse(fields[6], CultureInfo.InvariantCulture);
                 if (headInstalledBackwards) {
                     // A head mounted backwards reports both horizontal offsets with the opposite
                     // sign.
                     usblPos.X = -1 * usblPos.X;
                     usblPos.Y = -1 * usblPos.Y;
                 }
-                usblPos.elevation = double.Parse(fields[8]);
+                usblPos.elevation = double.Parse(fields[8], CultureInfo.InvariantCulture);
                 // A latitude of exactly zero is taken to mean there is no ship fix yet, so no
                 // position is computed.
                 if (shipPos.lat != 0) {

@@ -1,5 +1,4 @@
-// Stand-in for GeographicLib's Windows-only .NET wrapper. UTM goes to ProjNET (no UPS or Svalbard
-// zones); Geodesic.Inverse is the WGS84 mid-latitude formula, for a few kilometres; azi2 is azi1.
+// Stand-in for GeographicLib's Windows-only .NET wrapper: UTM through ProjNET, a short-range geodesic.
 using System;
 using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;

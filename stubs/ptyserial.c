@@ -1,5 +1,4 @@
-/* Stand-in for a serial port's modem lines, preloaded by stubs/ports: a pty refuses the modem-line
-   ioctls of Mono's SerialPort.Open with ENOTTY, so the lines are kept here instead. */
+/* Stand-in for a serial port's modem lines, whose ioctls a pty refuses; preloaded by stubs/ports. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Reflection;
@@ -7,7 +8,6 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace NorleVik {
-    // One class: the tests share the ports and GPS.shipPosition.
     public class USBLTests {
         static Form1 open(bool backwards = false) {
             Form1 form = new Form1();
@@ -78,6 +78,10 @@ namespace NorleVik {
                 Assert.Equal("POS V6,4", head.ReadLine());
             Assert.Equal("Range 100.0 m  Bearing 135.0", form.rangeBearingLabel.Text);
             Assert.StartsWith("59 59.2016 N  9 0.0760 E\nE 500070.7  N 6649929.3", form.positionLabel.Text);
+            CultureInfo.CurrentCulture = new CultureInfo("nb-NO");
+            form.posButton.PerformClick();
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            Assert.Equal("Range 100,0 m  Bearing 140,0", form.rangeBearingLabel.Text);
             form.Close();
         }
 
@@ -97,12 +101,13 @@ namespace NorleVik {
         public void HeadReplyIsCollectedUntilItsNewline() {
             Form1 form = open();
             SerialPort port = usblPort(form);
-            // Mono never raises DataReceived, so the test does the serial driver's part.
             Action dataReceived = () => {
                 waitFor(() => port.BytesToRead > 0);
                 typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(SerialDataReceivedEventArgs) }, null)
                     .Invoke(port, new object[] { null });
             };
+            File.WriteAllText("usbl-head", "ERR\r\n");
+            dataReceived();
             File.WriteAllText("usbl-head", "POS V6,4 R12.0");
             dataReceived();
             Assert.Equal("", form.rangeBearingLabel.Text);
