@@ -105,8 +105,7 @@ namespace NorleVik {
 
         private void processIUSBL(string inString) {
             Geodetics.Position usblPos = default(Geodetics.Position);
-            Geodetics.Position shipPos = default(Geodetics.Position);
-            shipPos = GPS.shipPosition;
+            Geodetics.Position shipPos = GPS.shipPosition;
             double x = double.NaN;
             double y = double.NaN;
             double azimuth2 = double.NaN;
